@@ -1,0 +1,65 @@
+"""Runs the built service as the README does: mono-service.exe from a copy of the output folder."""
+import datetime
+import os
+import shutil
+import signal
+import socket
+import subprocess
+import time
+
+import pytest
+
+ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
+OUTPUT = os.path.join(ROOT, "bin", "Release", "net48")
+
+
+def wait_for(check, seconds=30):
+    end = time.time() + seconds
+    while not check() and time.time() < end:
+        time.sleep(0.2)
+    return check()
+
+
+def free_port():
+    with socket.socket() as s:
+        s.bind(("127.0.0.1", 0))
+        return s.getsockname()[1]
+
+
+class Service:
+    def __init__(self, folder):
+        self.folder = folder
+        self.lock = os.path.join(folder, "MetPPromo.lock")
+        self.process = None
+
+    def write_settings(self, *companies):
+        """Each company is (server, user, password, database)."""
+        rows = "".join('<Azienda server="%s" user="%s" password="%s" database="%s" />' % c for c in companies)
+        with open(os.path.join(self.folder, "MetPPromo.xml"), "w") as f:
+            f.write("<MetPPromo>%s</MetPPromo>" % rows)
+
+    def log(self):
+        today = datetime.date.today()
+        path = os.path.join(self.folder, "%d%d%d.log" % (today.year, today.month, today.day))
+        return open(path).read() if os.path.exists(path) else None
+
+    def start(self):
+        command = ["mono", os.path.join(self.folder, "mono-service.exe"), "-l:" + self.lock,
+                   os.path.join(self.folder, "MetPPromo.exe")]
+        self.process = subprocess.Popen(command, env=dict(os.environ, MONO_IOMAP="all"),
+                                        stdin=subprocess.DEVNULL, stdout=subprocess.DEVNULL)
+        assert wait_for(lambda: os.path.exists(self.lock) and open(self.lock).read().strip())
+
+    def stop(self):
+        os.kill(int(open(self.lock).read()), signal.SIGTERM)
+
+
+@pytest.fixture
+def service(tmp_path):
+    folder = str(tmp_path / "service")
+    shutil.copytree(OUTPUT, folder, ignore=shutil.ignore_patterns("MetPPromo.xml", "*.log", "*.lock"))
+    svc = Service(folder)
+    yield svc
+    if svc.process and svc.process.poll() is None:
+        svc.process.kill()
+        svc.process.wait()
