@@ -4,7 +4,9 @@ import os
 import shutil
 import signal
 import socket
+import sqlite3
 import subprocess
+import sys
 import time
 
 import pytest
@@ -18,6 +20,14 @@ def wait_for(check, seconds=30):
     while not check() and time.time() < end:
         time.sleep(0.2)
     return check()
+
+
+def connectable(port):
+    try:
+        socket.create_connection(("127.0.0.1", port), 1).close()
+        return True
+    except OSError:
+        return False
 
 
 def free_port():
@@ -63,3 +73,25 @@ def service(tmp_path):
     if svc.process and svc.process.poll() is None:
         svc.process.kill()
         svc.process.wait()
+
+
+class SqlServer:
+    def __init__(self, folder, port):
+        self.folder, self.port = folder, port
+
+    def database(self, name, sql=""):
+        """Makes the database from the demo script, then runs sql; returns its company and connection."""
+        db = sqlite3.connect(os.path.join(self.folder, name + ".db"), isolation_level=None)
+        db.executescript(open(os.path.join(ROOT, "stubs", "PROMO.sql")).read() + sql)
+        return ("127.0.0.1,%d" % self.port, "sa", "MetPPromo", name), db
+
+
+@pytest.fixture
+def sqlserver(tmp_path):
+    folder, port = str(tmp_path), free_port()
+    process = subprocess.Popen([sys.executable, os.path.join(ROOT, "stubs", "sqlserver.py"), str(port),
+                                "sa", "MetPPromo", folder])
+    assert wait_for(lambda: connectable(port))
+    yield SqlServer(folder, port)
+    process.kill()
+    process.wait()
