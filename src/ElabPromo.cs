@@ -106,9 +106,9 @@ namespace MetPPromo
 
             {
 
-                // Only a thread in the Running state gets the flag and the abort; one sleeping
-                // inside the loop is in WaitSleepJoin and is merely released here.
-                if (tPdati.ThreadState == ThreadState.Running)
+                // A live thread gets the flag and the abort, also while it sleeps inside the loop
+                // (WaitSleepJoin); a finished one is just released here.
+                if (tPdati.IsAlive)
                    {
 
                     // Indica che si deve fermare, un attimo prima di invocare l'abort uno dei due thread alla prossima occasione si ferma

@@ -39,3 +39,16 @@ def test_failures_are_logged_and_the_work_goes_on(service, sqlserver):
     assert wait_for(lambda: set(db.execute("SELECT PPROMO FROM TP_PROMOZIONI_ARTICOLI")) == {(1,), (3,)})
     assert "Login failed for user 'sa'." in service.log()
     assert "promotion 2 rejected" in service.log()
+
+
+def test_stop_ends_the_worker_and_the_service(service, sqlserver):
+    company, db = sqlserver.database("A")
+    service.write_settings(company)
+    service.start()
+    calls = lambda: db.execute("SELECT COUNT(*) FROM TP_PROMOZIONI_ARTICOLI").fetchone()[0]
+    assert wait_for(lambda: calls() > 0)
+    service.stop()
+    assert wait_for(lambda: service.process.poll() is not None, 10)
+    log, count = service.log(), calls()
+    time.sleep(3)
+    assert (service.log(), calls()) == (log, count)
