@@ -25,10 +25,10 @@ def done(token, status, count=0):
     return struct.pack("<BHHQ", token, status, 0, count)
 
 
-def error(number, severity, message, token=DONE):
+def error(number, severity, message, end=DONE):
     body = struct.pack("<iBBH", number, 1, severity, len(message)) + message.encode("utf-16-le")
     body += b_varchar("") + b_varchar("") + struct.pack("<i", 1)
-    return struct.pack("<BH", 0xAA, len(body)) + body + done(token, DONE_ERROR)
+    return struct.pack("<BH", 0xAA, len(body)) + body + done(end, DONE_ERROR)
 
 
 def token(kind, body):
