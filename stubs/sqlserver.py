@@ -25,14 +25,14 @@ def done(token, status, count=0):
     return struct.pack("<BHHQ", token, status, 0, count)
 
 
+def token(kind, body):
+    return struct.pack("<BH", kind, len(body)) + body
+
+
 def error(number, severity, message, end=DONE):
     body = struct.pack("<iBBH", number, 1, severity, len(message)) + message.encode("utf-16-le")
     body += b_varchar("") + b_varchar("") + struct.pack("<i", 1)
-    return struct.pack("<BH", 0xAA, len(body)) + body + done(end, DONE_ERROR)
-
-
-def token(kind, body):
-    return struct.pack("<BH", kind, len(body)) + body
+    return token(0xAA, body) + done(end, DONE_ERROR)
 
 
 def column(name, declared):
