@@ -43,7 +43,8 @@ namespace MetPPromo
                 // Each child of the root element must carry at least four attributes, read by
                 // position as server, user, password and database; attribute names are not
                 // checked.
-                foreach (XmlElement aziendaPar in promoPar.FirstChild.ChildNodes)
+                // A declaration before the root and comments between the companies are skipped.
+                foreach (XmlElement aziendaPar in promoPar.DocumentElement.SelectNodes("*"))
                 {
                     // Companies are joined with "|" and fields with ";", e.g. two entries give
                     // "s1;u1;p1;db1|s2;u2;p2;db2". A value containing either character would shift

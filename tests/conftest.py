@@ -43,10 +43,11 @@ class Service:
         self.process = None
 
     def write_settings(self, *companies):
-        """Each company is (server, user, password, database)."""
-        rows = "".join('<Azienda server="%s" user="%s" password="%s" database="%s" />' % c for c in companies)
+        """Each company is (server, user, password, database), after a comment, as users write it."""
+        rows = "".join('<!-- company -->\n<Azienda server="%s" user="%s" password="%s" database="%s" />' % c
+                       for c in companies)
         with open(os.path.join(self.folder, "MetPPromo.xml"), "w") as f:
-            f.write("<MetPPromo>%s</MetPPromo>" % rows)
+            f.write('<?xml version="1.0" encoding="utf-8"?>\n<MetPPromo>\n%s\n</MetPPromo>' % rows)
 
     def log(self):
         today = datetime.date.today()
