@@ -227,7 +227,7 @@ namespace MetPPromo
 
                                             // Esercizio attuale
 
-                                            sqlPar2.Value = 2010;
+                                            sqlPar2.Value = DateTime.Now.Year;
 
                                             cmd.Parameters.Add(sqlPar2);
 

@@ -1,3 +1,4 @@
+import datetime
 import time
 
 from conftest import free_port, wait_for
@@ -17,7 +18,7 @@ def test_start_without_settings_starts_no_worker(service):
 
 
 def expected_calls(db):
-    return {(p, 2010, "sa", 0 if t == 0 else 1) for p, t in db.execute("SELECT * FROM TP_PROMOZIONI_TESTE")}
+    return {(p, datetime.date.today().year, "sa", 0 if t == 0 else 1) for p, t in db.execute("SELECT * FROM TP_PROMOZIONI_TESTE")}
 
 
 def test_prepares_each_promotion_of_each_company(service, sqlserver):
