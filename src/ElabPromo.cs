@@ -148,7 +148,8 @@ namespace MetPPromo
             // The file name joins the numbers without padding, e.g. 2011, 1, 12 gives
             // "2011112.log", the same as 2011, 11, 2. It is chosen once, so a long run keeps
             // writing to the start day's file.
-            StreamWriter sw = new StreamWriter(System.Windows.Forms.Application.StartupPath + "\\" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString() + ".log");
+            // A restart on the same day appends to that day's file.
+            StreamWriter sw = new StreamWriter(System.Windows.Forms.Application.StartupPath + "\\" + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString() + ".log", true);
             sw.AutoFlush = true;
 
             try
@@ -322,6 +323,10 @@ namespace MetPPromo
             {
                sw.WriteLine(ex.Message);
               
+            }
+            finally
+            {
+                sw.Close();
             }
 
         }
