@@ -186,9 +186,9 @@ namespace MetPPromo
                                     {
                                         DataSet dSet = new DataSet();
 
-                                        SqlDataAdapter dAadapter = new SqlDataAdapter("Select PROGRESSIVO,TIPO From TP_PROMOZIONI_TESTE", cnn1);
+                                        SqlDataAdapter dAdapter = new SqlDataAdapter("Select PROGRESSIVO,TIPO From TP_PROMOZIONI_TESTE", cnn1);
                                 
-                                        dAadapter.Fill(dSet);
+                                        dAdapter.Fill(dSet);
                                        
 
                                         // Scorri tutte le righe di TP_Promozioni e aggiornale una alla volta
@@ -277,10 +277,10 @@ namespace MetPPromo
                                             dSet = null;
                                         }
 
-                                        if (dAadapter != null)
+                                        if (dAdapter != null)
                                         {
-                                            dAadapter.Dispose();
-                                            dAadapter = null;
+                                            dAdapter.Dispose();
+                                            dAdapter = null;
                                         }
                                     }   
 
